@@ -51,6 +51,30 @@ namespace plugins
             resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono (utilize o EnviarLoteRpsGerarNfse)");
             return;
         }
+        public void BeltaroEnviarLoteRpsGerarNfse(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_publicsoft_v204 BeltaroEnviarLoteRpsGerarNfse " + VERSAO);
+            string cnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
+            GerarNfseEnvio nfseEnvio = ConverteGerarNfseEnvio(envio);
+            string enviarXml = SerializaValidaEnvio(nfseEnvio);
+            try
+            {
+                string xmlNfse = ConteudoRetorno(Transmite(enviarXml, url, certificado, "GerarNfseEnvio", envio.Ambiente, cnpj));
+                protocolo = Guid.NewGuid().ToString("N");
+                SalvarXmlNfse(xmlNfse, protocolo, cnpj);
+                if (Funcoes.FunGenericas.BuscaComplementosConfigurador(cnpj, "RpsFormatado").Equals("sim", StringComparison.OrdinalIgnoreCase) && Funcoes.FunGenericas.CriaXmlDocument(xmlNfse).GetElementsByTagName("Nfse", "*").Count > 0)
+                    SalvarRpsFormatado(cnpj, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero, nfseEnvio.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                    "<NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote>" +
+                    "<DataRecebimento>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataRecebimento>" +
+                    "<Protocolo>" + protocolo + "</Protocolo>" +
+                    "</EnviarLoteRpsResposta>";
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("EnviarLoteRpsResposta", ex);
+            }
+        }
         public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             nfsecomum.Log.WriteLine("plugin_publicsoft_v204 BeltaroConsultarLoteRps " + VERSAO);
@@ -204,6 +228,82 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_publicsoft_v204 BeltaroConsultarNfse " + VERSAO);
             resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("ConsultarNfseFaixa");
             return;
+        }
+        public void BeltaroCancelarNfse(nfsetipos.BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_publicsoft_v204 BeltaroCancelarNfse " + VERSAO);
+            string enviarXml = SerializaValidaEnvio(ConverteCancelarNfseEnvio(envio));
+            try
+            {
+                XmlDocument xCancelamento = Funcoes.FunGenericas.CriaXmlDocument(ConteudoRetorno(Transmite(enviarXml, url, certificado, "CancelarNfseEnvio", envio.Ambiente, envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item)));
+                XmlNodeList lista = xCancelamento.GetElementsByTagName("ListaMensagemRetorno", "*");
+                if (lista.Count > 0)
+                {
+                    resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + lista[0].OuterXml + "</CancelarNfseResposta>";
+                }
+                else
+                {
+                    resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                        "<RetCancelamento>" +
+                        "<NfseCancelamento>" +
+                        "<Confirmacao>" +
+                        "<DataHora>" + xCancelamento.GetElementsByTagName("DataHora", "*")[0].InnerText + "</DataHora>" +
+                        "</Confirmacao>" +
+                        "</NfseCancelamento>" +
+                        "</RetCancelamento>" +
+                        "</CancelarNfseResposta>";
+                }
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("CancelarNfseResposta", ex);
+            }
+        }
+        private static string SerializaValidaEnvio<T>(T envio)
+        {
+            Stream stream = new MemoryStream(512000);
+            XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
+            xmlSerializer.Serialize(stream, envio);
+            stream.Seek(0, SeekOrigin.Begin);
+            byte[] tmparray = new byte[stream.Length];
+            stream.Read(tmparray, 0, (int)stream.Length);
+            string enviarXml = Encoding.UTF8.GetString(tmparray);
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + enviarXml);
+            XmlDocument xDadosv = Funcoes.FunGenericas.CriaXmlDocument(enviarXml);
+            nfsecomum.ValidadorXml.ValidaXML(NAMESPACE, "publicsoft_nsfe.xsd", xDadosv);
+            return enviarXml;
+        }
+        private static string ConteudoRetorno(string retorno)
+        {
+            nfsecomum.Log.WriteLine("RESPOSTA\r\n" + retorno);
+            XmlDocument xResp = new XmlDocument();
+            xResp.LoadXml(retorno);
+            return xResp.GetElementsByTagName("return", "*")[0].InnerText;
+        }
+        private static string RespostaErro(string raiz, Exception ex)
+        {
+            string mensagem = ex.Message;
+            WebException webException = ex as WebException;
+            if (webException != null && webException.Response != null)
+            {
+                using (var reader = new StreamReader(webException.Response.GetResponseStream()))
+                {
+                    mensagem = reader.ReadToEnd();
+                }
+            }
+            else if (webException != null)
+            {
+                mensagem = "WebException Erro: " + ex.Message;
+            }
+            return "<" + raiz + " xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                "<ListaMensagemRetorno>" +
+                "<MensagemRetorno>" +
+                "<Codigo>E99</Codigo>" +
+                "<Mensagem>" + mensagem + "</Mensagem>" +
+                "<Correcao>" + mensagem + "</Correcao>" +
+                "</MensagemRetorno>" +
+                "</ListaMensagemRetorno>" +
+                "</" + raiz + ">";
         }
         public publicsoft_nsfe.EnviarLoteRpsEnvio ConverteEnviarLoteRpsEnvio(nfsetipos.BeltaroEnviarLoteRpsEnvio orig)
         {
@@ -556,6 +656,7 @@ namespace plugins
 
         public string Transmite(string xml, string url, X509Certificate2 certificado, string operacao, string ambiente, string cnpj)
         {
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             string senhaNfse = Funcoes.FunGenericas.BuscaComplementosConfigurador(cnpj, "SenhaNfse");
             string producao = ambiente.Equals("p") ? "true" : "false";
 
@@ -569,7 +670,7 @@ namespace plugins
                 httpWebRequest.Method = "POST";
                 httpWebRequest.Headers.Add("SOAPAction", "\"" + url + "/" + operacao + "\"");
                 httpWebRequest.ContentType = "text/xml";
-                httpWebRequest.ContentLength = soap.Length;
+                httpWebRequest.ContentLength = System.Text.Encoding.Default.GetByteCount(soap);
 
                 Stream dataStream = httpWebRequest.GetRequestStream();
                 byte[] dataArray = System.Text.Encoding.Default.GetBytes(soap);
@@ -705,7 +806,7 @@ namespace plugins
                 httpWebRequest.Method = "POST";
                 httpWebRequest.Headers.Add("SOAPAction", "\"" + url + "/GerarToken\"");
                 httpWebRequest.ContentType = "text/xml";
-                httpWebRequest.ContentLength = soap.Length;
+                httpWebRequest.ContentLength = System.Text.Encoding.Default.GetByteCount(soap);
 
                 Stream dataStream = httpWebRequest.GetRequestStream();
                 byte[] dataArray = System.Text.Encoding.Default.GetBytes(soap);
