@@ -88,8 +88,7 @@ public class PluginTests : IDisposable
     public void OperacoesNaoOferecidasRespondemMensagemRetorno()
     {
         File.Delete(Path.Combine("configurador", CNPJ + ".txt"));
-        string resposta = "";
-        plugin.BeltaroEnviarLoteRps(Exemplo<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"), url, certificado, ref resposta);
+        string resposta = Envia();
         Assert.Contains("EnviarLoteRps", Valor(resposta, "Mensagem"));
         plugin.BeltaroEnviarLoteRpsSincrono(Exemplo<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"), url, certificado, 1, 0, ref resposta);
         Assert.Contains("EnviarLoteRpsSincrono", Valor(resposta, "Mensagem"));

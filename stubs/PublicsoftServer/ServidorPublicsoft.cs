@@ -112,9 +112,10 @@ namespace PublicsoftServer
                 case "GerarNfseEnvio":
                     return Envelope(operacao.LocalName, GerarNfse(cnpj, pedido));
                 case "ConsultarNfseRpsEnvio":
-                    Nota nota = notas.FirstOrDefault(n => n.Cnpj == cnpj && n.Rps == ChaveRps(pedido));
+                    string rps = ChaveRps(pedido);
+                    Nota nota = notas.FirstOrDefault(n => n.Cnpj == cnpj && n.Rps == rps);
                     if (nota == null)
-                        return Envelope(operacao.LocalName, Erro(raiz, "E4", "RPS " + ChaveRps(pedido) + " não encontrado para este prestador.", "Confira o número, a série e o tipo do RPS."));
+                        return Envelope(operacao.LocalName, Erro(raiz, "E4", "RPS " + rps + " não encontrado para este prestador.", "Confira o número, a série e o tipo do RPS."));
                     return Envelope(operacao.LocalName, "<ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\"><CompNfse>" + nota.Xml + "</CompNfse></ConsultarNfseRpsResposta>");
                 case "CancelarNfseEnvio":
                     return Envelope(operacao.LocalName, CancelarNfse(cnpj, pedido));
