@@ -121,6 +121,8 @@ public class PluginTests : IDisposable
         Assert.Equal(DateTime.Now.Year + "00000000001", Valor(resposta, "Numero"));
         Assert.Equal(plugin_publicsoft_v204.FormatarRPSEnvio("1"), Valor(resposta, "Numero", 1));
         Assert.Equal("A", Valor(resposta, "Serie"));
+        File.WriteAllText(Path.Combine("configurador", CNPJ + ".txt"), File.ReadAllText(Path.Combine("configurador", CNPJ + ".txt")).Replace("EnvioSincrono=sim", "EnvioSincrono=nao"));
+        Assert.Equal("E999", Valor(ConsultaLote(protocolo), "Codigo"));
     }
 
     [Fact]

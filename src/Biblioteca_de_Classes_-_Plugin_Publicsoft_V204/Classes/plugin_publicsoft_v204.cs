@@ -103,6 +103,7 @@ namespace plugins
             {
                 retorno = Transmite(enviarXml, url, certificado, "ConsultarLoteRpsEnvio", envio.Ambiente, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
                 nfsecomum.Log.WriteLine("RESPOSTA\r\n" + retorno);
+                resposta = Funcoes.FunGenericas.CriaXmlDocument(retorno).GetElementsByTagName("return", "*")[0].InnerText;
             }
 
         }
