@@ -671,10 +671,10 @@ namespace plugins
                 httpWebRequest.Method = "POST";
                 httpWebRequest.Headers.Add("SOAPAction", "\"" + url + "/" + operacao + "\"");
                 httpWebRequest.ContentType = "text/xml";
-                httpWebRequest.ContentLength = System.Text.Encoding.Default.GetByteCount(soap);
+                httpWebRequest.ContentLength = System.Text.Encoding.UTF8.GetByteCount(soap);
 
                 Stream dataStream = httpWebRequest.GetRequestStream();
-                byte[] dataArray = System.Text.Encoding.Default.GetBytes(soap);
+                byte[] dataArray = System.Text.Encoding.UTF8.GetBytes(soap);
                 dataStream.Write(dataArray, 0, dataArray.Length);
                 dataStream.Close();
                 WebResponse response = httpWebRequest.GetResponse();
