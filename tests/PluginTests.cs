@@ -19,7 +19,7 @@ public class PluginTests : IDisposable
     private readonly string pastaAnterior = Directory.GetCurrentDirectory();
     private readonly string pasta = Path.Combine(Path.GetTempPath(), "publicsoft_" + Guid.NewGuid().ToString("N"));
     private readonly ServidorPublicsoft servidor = new ServidorPublicsoft();
-    private readonly string url;
+    private string url;
     private readonly nfsecomum.IPluginSolucao plugin = new plugin_publicsoft_v204();
     private readonly X509Certificate2 certificado;
 
@@ -144,6 +144,8 @@ public class PluginTests : IDisposable
         resposta = ConsultaNfseRps("2");
         Assert.Equal("E4", Valor(resposta, "Codigo"));
         Assert.Contains("2/A/1", Valor(resposta, "Mensagem"));
+        url = url.Replace("127.0.0.1", "localhost");
+        Assert.StartsWith("<h1>Not Found", Valor(ConsultaNfseRps("1"), "Mensagem"));
     }
 
     [Fact]
@@ -166,5 +168,7 @@ public class PluginTests : IDisposable
         string resposta = Envia();
         Assert.Equal("E99", Valor(resposta, "Codigo"));
         Assert.Contains("token veio vazia", Valor(resposta, "Mensagem"));
+        url = url.Replace("127.0.0.1", "localhost");
+        Assert.StartsWith("<h1>Not Found", Valor(Envia(), "Mensagem"));
     }
 }

@@ -142,8 +142,8 @@ namespace plugins
                                 "<ListaMensagemRetorno>" +
                                  "<MensagemRetorno>" +
                                  "<Codigo>" + codigo0[0].InnerText + "</Codigo>" +
-                                 "<Mensagem>" + mensagem0[0].InnerText + "</Mensagem>" +
-                                 "<Correcao>" + correcao0[0].InnerText + "</Correcao>" +
+                                 "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem0[0].InnerText) + "</Mensagem>" +
+                                 "<Correcao>" + System.Security.SecurityElement.Escape(correcao0[0].InnerText) + "</Correcao>" +
                                  "</MensagemRetorno>" +
                                  "</ListaMensagemRetorno>" +
                                  "</ConsultarNfseRpsResposta>";
@@ -204,8 +204,8 @@ namespace plugins
                     "<ListaMensagemRetorno>" +
                     "<MensagemRetorno>" +
                     "<Codigo>E99</Codigo>" +
-                    "<Mensagem>" + mensagem + "</Mensagem>" +
-                    "<Correcao>" + mensagem + "</Correcao>" +
+                    "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem) + "</Mensagem>" +
+                    "<Correcao>" + System.Security.SecurityElement.Escape(mensagem) + "</Correcao>" +
                     "</MensagemRetorno>" +
                     "</ListaMensagemRetorno>" +
                     "</ConsultarNfseRpsResposta>";
@@ -217,8 +217,8 @@ namespace plugins
                     "<ListaMensagemRetorno>" +
                     "<MensagemRetorno>" +
                     "<Codigo>E99</Codigo>" +
-                    "<Mensagem>" + ex.Message + "</Mensagem>" +
-                    "<Correcao>" + ex.Message + "</Correcao>" +
+                    "<Mensagem>" + System.Security.SecurityElement.Escape(ex.Message) + "</Mensagem>" +
+                    "<Correcao>" + System.Security.SecurityElement.Escape(ex.Message) + "</Correcao>" +
                     "</MensagemRetorno>" +
                     "</ListaMensagemRetorno>" +
                     "</ConsultarNfseRpsResposta>";
@@ -300,8 +300,8 @@ namespace plugins
                 "<ListaMensagemRetorno>" +
                 "<MensagemRetorno>" +
                 "<Codigo>E99</Codigo>" +
-                "<Mensagem>" + mensagem + "</Mensagem>" +
-                "<Correcao>" + mensagem + "</Correcao>" +
+                "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem) + "</Mensagem>" +
+                "<Correcao>" + System.Security.SecurityElement.Escape(mensagem) + "</Correcao>" +
                 "</MensagemRetorno>" +
                 "</ListaMensagemRetorno>" +
                 "</" + raiz + ">";
@@ -753,7 +753,7 @@ namespace plugins
                 XmlNodeList identificacaoRps = xDoc.GetElementsByTagName("IdentificacaoRps", "*");
                 if (conteudo.Count > 0 && conteudo[0].HasChildNodes)
                 {
-                    resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><Codigo>" + codigo[0].InnerText + "</Codigo><Mensagem>" + mensagem[0].InnerText + "</Mensagem><Correcao>" + correcao[0].InnerText + "</Correcao></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                    resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><Codigo>" + codigo[0].InnerText + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem[0].InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(correcao[0].InnerText) + "</Correcao></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                     return;
                 }
 
