@@ -132,6 +132,7 @@ public class PluginTests : IDisposable
         string resposta = ConsultaLote(Valor(Envia(), "Protocolo"));
         Assert.Equal("1", Valor(resposta, "Situacao"));
         Assert.Equal("E10", Valor(resposta, "Codigo"));
+        Assert.StartsWith("E10", Valor(resposta, "MensagemRetorno"));
     }
 
     [Fact]

@@ -753,7 +753,7 @@ namespace plugins
                 XmlNodeList identificacaoRps = xDoc.GetElementsByTagName("IdentificacaoRps", "*");
                 if (conteudo.Count > 0 && conteudo[0].HasChildNodes)
                 {
-                    resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><Codigo>" + codigo[0].InnerText + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem[0].InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(correcao[0].InnerText) + "</Correcao></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                    resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>" + codigo[0].InnerText + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem[0].InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(correcao[0].InnerText) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                     return;
                 }
 
