@@ -125,25 +125,25 @@ namespace plugins
             {
                 string retorno = Transmite(enviarXml, url, certificado, "ConsultarNfseRpsEnvio", envio.Ambiente, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
                 nfsecomum.Log.WriteLine("RESPOSTA\r\n" + retorno);
-                XmlDocument xResp0 = new XmlDocument();
-                xResp0.LoadXml(retorno);
-                XmlNodeList conteudo0 = xResp0.GetElementsByTagName("return", "*");
-                if (conteudo0.Count > 0 && conteudo0[0].HasChildNodes)
+                XmlDocument xResp = new XmlDocument();
+                xResp.LoadXml(retorno);
+                XmlNodeList conteudo = xResp.GetElementsByTagName("return", "*");
+                if (conteudo.Count > 0 && conteudo[0].HasChildNodes)
                 {
                     XmlDocument xNfse = new XmlDocument();
-                    xNfse.LoadXml(conteudo0[0].InnerText);
-                    XmlNodeList teste = xNfse.GetElementsByTagName("ListaMensagemRetorno", "*");
-                    if (teste.Count > 0 && teste[0].HasChildNodes)
+                    xNfse.LoadXml(conteudo[0].InnerText);
+                    XmlNodeList listaMensagem = xNfse.GetElementsByTagName("ListaMensagemRetorno", "*");
+                    if (listaMensagem.Count > 0 && listaMensagem[0].HasChildNodes)
                     {
-                        XmlNodeList mensagem0 = xNfse.GetElementsByTagName("Mensagem", "*");
-                        XmlNodeList codigo0 = xNfse.GetElementsByTagName("Codigo", "*");
-                        XmlNodeList correcao0 = xNfse.GetElementsByTagName("Correcao", "*");
+                        XmlNodeList mensagem = xNfse.GetElementsByTagName("Mensagem", "*");
+                        XmlNodeList codigo = xNfse.GetElementsByTagName("Codigo", "*");
+                        XmlNodeList correcao = xNfse.GetElementsByTagName("Correcao", "*");
                         resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                                 "<ListaMensagemRetorno>" +
                                  "<MensagemRetorno>" +
-                                 "<Codigo>" + codigo0[0].InnerText + "</Codigo>" +
-                                 "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem0[0].InnerText) + "</Mensagem>" +
-                                 "<Correcao>" + System.Security.SecurityElement.Escape(correcao0[0].InnerText) + "</Correcao>" +
+                                 "<Codigo>" + codigo[0].InnerText + "</Codigo>" +
+                                 "<Mensagem>" + System.Security.SecurityElement.Escape(mensagem[0].InnerText) + "</Mensagem>" +
+                                 "<Correcao>" + System.Security.SecurityElement.Escape(correcao[0].InnerText) + "</Correcao>" +
                                  "</MensagemRetorno>" +
                                  "</ListaMensagemRetorno>" +
                                  "</ConsultarNfseRpsResposta>";
@@ -189,8 +189,8 @@ namespace plugins
                 string mensagem = "";
                 if (ex.Response != null)
                 {
-                    using (var stream0 = ex.Response.GetResponseStream())
-                    using (var reader = new StreamReader(stream0))
+                    using (var streamErro = ex.Response.GetResponseStream())
+                    using (var reader = new StreamReader(streamErro))
                     {
                         mensagem = reader.ReadToEnd();
                     }
