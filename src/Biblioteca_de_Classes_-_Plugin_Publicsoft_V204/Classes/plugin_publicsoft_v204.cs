@@ -20,7 +20,7 @@ namespace plugins
         private string protocolo;
         private const string CABECALHO = "<cabecalho versao=\"2\"><versaoDados>2.00</versaoDados></cabecalho>";
 
-        public void Versao(ref string versao) { versao = "2"; }
+        public void Versao(ref string versao) { versao = VERSAONOVA; }
         public void RetornaURLs(ref string producao, ref string homologacao) { producao = "Não informado"; homologacao = "Não informado"; }
 
         static bool ValidaCertificado(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
